@@ -302,6 +302,10 @@ namespace MatrixGoldBridge
 
         private NamedPipeServerStream CreateCurrentUserPipe()
         {
+            // Elsewhere there is no Windows ACL; Mono serves the pipe as a Unix socket in /tmp.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous, 16384, 16384);
             SecurityIdentifier currentUser = WindowsIdentity.GetCurrent().User;
             if (currentUser == null)
             {
