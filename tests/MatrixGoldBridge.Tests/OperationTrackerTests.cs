@@ -40,7 +40,7 @@ namespace MatrixGoldBridge.Tests
         {
             var moved = new OperationTracker(() => _live);
             moved.Prepare("a", "_Circle", 1);
-            moved.ObserveBegin(LineId, "Line", 1);
+            moved.ObserveBegin(CircleId, "Circle", 1);
             Assert.False(moved.OnDispatch("a"));
             Assert.Equal("uncertain", moved.Snapshot("a").Status);
 
