@@ -485,7 +485,7 @@ namespace MatrixGoldBridge
             int height = Clamp(request.Value<int?>("height") ?? 1000, 240, 4096);
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "MatrixGoldBridge", "Captures");
             Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, $"matrix-{DateTime.Now:yyyyMMdd-HHmmss}.png");
+            string path = Path.Combine(folder, $"matrix-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.png");
             using (var bitmap = view.CaptureToBitmap(new System.Drawing.Size(width, height)))
             {
                 if (bitmap == null) return Fail("Rhino did not return a viewport bitmap.");
