@@ -90,7 +90,7 @@ namespace MatrixGoldBridge
             switch (op)
             {
                 case "ping":
-                    response = Ok(new { version = "0.4.0", sessionId = _sessionId, session = "MatrixGoldBridge_v1" });
+                    response = Ok(new { version = "0.4.0", sessionId = _sessionId, session = MatrixGoldBridgePlugin.PipeName });
                     break;
                 case "status": response = await OnUiThread(StatusCore).ConfigureAwait(false); break;
                 case "operation_status": response = await OnUiThread(() => OperationStatusCore(request)).ConfigureAwait(false); break;
