@@ -579,7 +579,7 @@ namespace MatrixGoldBridge
             Layer layer = obj.Attributes.LayerIndex >= 0 && obj.Attributes.LayerIndex < doc.Layers.Count ? doc.Layers[obj.Attributes.LayerIndex] : null;
             // closed reports IsSolid for breps, IsClosed for curves and meshes, and null for any
             // other geometry.
-            bool? closed = geometry is Curve curve ? (bool?)curve.IsClosed : geometry is Mesh mesh ? (bool?)mesh.IsClosed : geometry is Brep brep ? (bool?)brep.IsSolid : null;
+            bool? closed = geometry is Curve curve ? curve.IsClosed : geometry is Mesh mesh ? mesh.IsClosed : geometry is Brep brep ? (bool?)brep.IsSolid : null;
             return new
             {
                 id = obj.Id,

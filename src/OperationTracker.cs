@@ -151,7 +151,7 @@ namespace MatrixGoldBridge
                     if (_frames.Count > 0) return _frames[_frames.Count - 1].Id;
                     var operation = CurrentRecord();
                     return operation != null && operation.Started && !IsTerminal(operation.Status)
-                        ? operation.CommandId : (Guid?)null;
+                        ? operation.CommandId : null;
                 }
             }
         }
