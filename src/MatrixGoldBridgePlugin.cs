@@ -352,7 +352,7 @@ namespace MatrixGoldBridge
         /// The serial of the document that the command event belongs to, which may differ from the
         /// active document.
         /// </summary>
-        internal static uint CommandDocument(Rhino.Commands.CommandEventArgs args)
+        internal static uint CommandDocumentSerial(Rhino.Commands.CommandEventArgs args)
         { return args.DocumentRuntimeSerialNumber; }
         internal static bool RunScript(uint serial, string script)
         {

@@ -294,12 +294,12 @@ namespace MatrixGoldBridge
 
         private void HandleBegin(object sender, Rhino.Commands.CommandEventArgs args)
         {
-            ObserveBegin(args.CommandId, args.CommandEnglishName, RhinoCompatibility.CommandDocument(args));
+            ObserveBegin(args.CommandId, args.CommandEnglishName, RhinoCompatibility.CommandDocumentSerial(args));
         }
 
         private void HandleEnd(object sender, Rhino.Commands.CommandEventArgs args)
         {
-            ObserveEnd(args.CommandId, args.CommandEnglishName, RhinoCompatibility.CommandDocument(args), args.CommandResult);
+            ObserveEnd(args.CommandId, args.CommandEnglishName, RhinoCompatibility.CommandDocumentSerial(args), args.CommandResult);
         }
 
         internal void ObserveBegin(Guid commandId, string commandName, uint documentSerial)
